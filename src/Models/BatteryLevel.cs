@@ -1,0 +1,10 @@
+namespace SaabLedFixer.Models
+{
+    public enum BatteryLevel
+    {
+        Unknown,
+        Normal,
+        Low,
+        Critical
+    }
+}
