@@ -317,14 +317,14 @@ namespace SaabLedFixer.ViewModels
         }
 
         /// <summary>
-        /// The label shows the slider value as two hex digits, e.g. 139 shows as 8B; the cast
-        /// truncates fractions, so 138.6 shows 8A.
+        /// The label shows the slider value as two hex digits, e.g. 139 shows as 8B; it rounds
+        /// fractions as the write does, so 138.6 shows 8B.
         /// </summary>
         partial void OnUecPwmSliderValueChanged(double value) =>
-            UecPwmValueLabel = $"Check Frequency: {(byte)value:X2}";
+            UecPwmValueLabel = $"Check Frequency: {Convert.ToByte(value):X2}";
 
         partial void OnRecPwmSliderValueChanged(double value) =>
-            RecPwmValueLabel = $"Check Frequency: {(byte)value:X2}";
+            RecPwmValueLabel = $"Check Frequency: {Convert.ToByte(value):X2}";
 
         [RelayCommand(CanExecute = nameof(CanReadConfiguration))]
         private async Task ReadConfiguration(bool setLoadingState = true)
