@@ -124,7 +124,7 @@ namespace SaabLedFixer.ViewModels
         [ObservableProperty]
         public partial string LogText { get; set; } = "";
 
-        private readonly StringBuilder _sb = new();
+        private readonly StringBuilder _logBuilder = new();
 
         /// <summary>
         /// The builder keeps the full log and LogText is rebuilt from it each time, so the cost of
@@ -132,8 +132,8 @@ namespace SaabLedFixer.ViewModels
         /// </summary>
         private void AddLog(string message)
         {
-            _sb.Append(message);
-            LogText = _sb.ToString();
+            _logBuilder.Append(message);
+            LogText = _logBuilder.ToString();
         }
         #endregion
 
